@@ -1,0 +1,9 @@
+using System;
+
+namespace Pomelo.CodeSign.Requester
+{
+    public enum BinaryType
+    {
+        Single, Zip
+    }
+}

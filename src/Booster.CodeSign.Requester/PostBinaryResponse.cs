@@ -1,0 +1,9 @@
+using System;
+
+namespace Pomelo.CodeSign.Requester
+{
+    public class PostBinaryResponse
+    {
+        public Guid Id { get; set; }
+    }
+}

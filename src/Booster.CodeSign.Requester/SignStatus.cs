@@ -1,0 +1,7 @@
+namespace Pomelo.CodeSign.Requester
+{
+    public enum SignStatus
+    {
+        Pending, Signing, Signed, Error
+    }
+}
