@@ -68,3 +68,11 @@ def test_file_the_service_cannot_sign_fails(signer, tmp_path):
     assert run.returncode == 1
     assert 'Server returned error result' in run.stdout
     assert (tmp_path / 'notes.txt').read_text() == 'notes'
+
+
+def test_refused_upload_prints_the_services_answer(signer, tmp_path):
+    (tmp_path / 'empty.dll').write_bytes(b'')
+    run = booster(*signer[1], '-f', str(tmp_path / 'empty.dll'))
+    assert run.returncode == 1
+    assert 'Upload binary failed' in run.stdout and 'BadRequest' in run.stdout and 'Blob is empty' in run.stdout
+    assert (tmp_path / 'empty.dll').read_bytes() == b''
