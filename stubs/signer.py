@@ -75,6 +75,7 @@ if __name__ == '__main__':
     parser.add_argument('--tls-key')
     args = parser.parse_args()
     cert, key = os.path.join(args.dir, 'sign-cert.pem'), os.path.join(args.dir, 'sign-key.pem')
+    os.makedirs(args.dir, exist_ok=True)
     if not os.path.exists(cert):
         subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '365', '-keyout', key,
                         '-out', cert, '-subj', '/CN=Stand-in code signer', '-addext', 'extendedKeyUsage=codeSigning'],

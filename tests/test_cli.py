@@ -1,4 +1,4 @@
-import os, shutil, socket, subprocess, sys
+import base64, os, shutil, socket, subprocess, sys
 import pytest
 
 ROOT = os.path.dirname(os.path.dirname(os.path.abspath(__file__)))
@@ -76,3 +76,35 @@ def test_refused_upload_prints_the_services_answer(signer, tmp_path):
     assert run.returncode == 1
     assert 'Upload binary failed' in run.stdout and 'BadRequest' in run.stdout and 'Blob is empty' in run.stdout
     assert (tmp_path / 'empty.dll').read_bytes() == b''
+
+
+def test_signs_through_the_default_service_over_https(tmp_path):
+    def openssl(*args):
+        return subprocess.run(['openssl', *args], cwd=tmp_path, check=True, capture_output=True, text=True).stdout
+    openssl('req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-keyout', 'ca.key', '-out', 'ca.pem', '-subj', '/CN=Test CA')
+    (tmp_path / 'ext').write_text('subjectAltName=DNS:signer.example\n')
+    for name in 'server', 'client':
+        openssl('req', '-newkey', 'rsa:2048', '-nodes', '-keyout', f'{name}.key', '-out', f'{name}.csr', '-subj', f'/CN={name}')
+        openssl('x509', '-req', '-in', f'{name}.csr', '-CA', 'ca.pem', '-CAkey', 'ca.key', '-CAcreateserial',
+                '-extfile', 'ext', '-out', f'{name}.pem')
+    openssl('pkcs12', '-export', '-legacy', '-in', 'client.pem', '-inkey', 'client.key', '-out', 'client.pfx',
+            '-passout', 'pass:secret')
+    trust = tmp_path / 'config' / '.mono' / 'new-certs' / 'Trust'
+    trust.mkdir(parents=True)
+    shutil.copy(tmp_path / 'ca.pem', trust / (openssl('x509', '-hash', '-noout', '-in', 'ca.pem').strip() + '.0'))
+    (tmp_path / 'hosts').write_text('127.0.0.1 signer.example\n')
+    signer = start_signer(tmp_path, 443, '--tls-cert', str(tmp_path / 'server.pem'), '--tls-key',
+                          str(tmp_path / 'server.key'), prefix=['unshare', '--mount', '--net', 'sh', '-c',
+                          f'mount --bind {tmp_path}/hosts /etc/hosts && ip link set lo up && exec "$0" "$@"'])
+    try:
+        files = pe_copies(tmp_path, 'a.dll', 'b.dll')
+        pfx = base64.b64encode((tmp_path / 'client.pfx').read_bytes()).decode()
+        inside = dict(prefix=['nsenter', '-t', str(signer.pid), '-n', '-m'],
+                      env=dict(os.environ, XDG_CONFIG_HOME=str(tmp_path / 'config')))
+        for args in (['-c', str(tmp_path / 'client.pfx'), '-cp', 'secret', '-f', files[0]],
+                     ['-cb', pfx, '-cp', 'secret', '-ca', str(tmp_path / 'ca.pem'), '-f', files[1]]):
+            run = booster(*args, **inside)
+            assert run.returncode == 0, run.stdout
+        assert all(signed(file, tmp_path) for file in files)
+    finally:
+        signer.kill()
