@@ -19,8 +19,8 @@ def sign(binary):
         unsigned, signed = os.path.join(tmp, 'in'), os.path.join(tmp, 'out')
         with open(unsigned, 'wb') as f:
             f.write(binary.pop('Blob'))
-        run = subprocess.run(['osslsigncode', 'sign', '-certs', cert, '-key', key, '-n', binary['FileName'] or '',
-                              '-in', unsigned, '-out', signed], capture_output=True, text=True)
+        run = subprocess.run(['osslsigncode', 'sign', '-certs', cert, '-key', key, '-in', unsigned, '-out', signed],
+                             capture_output=True, text=True)
         if run.returncode == 0:
             with open(signed, 'rb') as f:
                 binary['Blob'] = f.read()
