@@ -6,24 +6,24 @@ import argparse, base64, datetime, json, os, re, ssl, subprocess, tempfile, thre
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 PENDING, SIGNING, SIGNED, ERROR = range(4)
-binaries = {}
+binaries, signed_blobs = {}, {}
 
 
 def now():
     return datetime.datetime.now(datetime.timezone.utc).isoformat()
 
 
-def sign(binary):
+def sign(binary, blob):
     binary['Status'] = SIGNING
     with tempfile.TemporaryDirectory() as tmp:
         unsigned, signed = os.path.join(tmp, 'in'), os.path.join(tmp, 'out')
         with open(unsigned, 'wb') as f:
-            f.write(binary.pop('Blob'))
+            f.write(blob)
         run = subprocess.run(['osslsigncode', 'sign', '-certs', cert, '-key', key, '-in', unsigned, '-out', signed],
                              capture_output=True, text=True)
         if run.returncode == 0:
             with open(signed, 'rb') as f:
-                binary['Blob'] = f.read()
+                signed_blobs[binary['Id']] = f.read()
             binary['Status'] = SIGNED
         else:
             binary['Error'] = (run.stdout + run.stderr).strip()
@@ -50,8 +50,8 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(400, {'code': 400, 'data': None, 'msg': 'Blob is empty'})
         id = str(uuid.uuid4())
         binaries[id] = {'Id': id, 'Type': request.get('Type', 0), 'Status': PENDING, 'CreatedTime': now(),
-                        'FinishedTime': None, 'Error': None, 'FileName': request.get('FileName'), 'Blob': blob}
-        threading.Thread(target=sign, args=(binaries[id],)).start()
+                        'FinishedTime': None, 'Error': None, 'FileName': request.get('FileName')}
+        threading.Thread(target=sign, args=(binaries[id], blob)).start()
         self.answer(200, {'code': 200, 'data': {'Id': id}, 'msg': None})
 
     def do_GET(self):
@@ -60,9 +60,9 @@ class Handler(BaseHTTPRequestHandler):
         if not binary:
             self.answer(404, {'code': 404, 'data': None, 'msg': 'Not found'})
         elif not match.group(2):
-            self.answer(200, {'code': 200, 'data': {k: v for k, v in binary.items() if k != 'Blob'}, 'msg': None})
+            self.answer(200, {'code': 200, 'data': binary, 'msg': None})
         elif binary['Status'] == SIGNED:
-            self.answer(200, binary['Blob'], 'application/octet-stream')
+            self.answer(200, signed_blobs[binary['Id']], 'application/octet-stream')
         else:
             self.answer(404, {'code': 404, 'data': None, 'msg': 'Not signed'})
 
