@@ -47,7 +47,7 @@ def test_unknown_option_is_refused():
 
 
 def test_signs_listed_files(signer, tmp_path):
-    files = pe_copies(tmp_path, 'a.dll', 'b.exe')
+    files = pe_copies(tmp_path, '{a}/a.dll', 'b.exe')
     run = booster(*signer[1], '-f', files[0], '-f', files[1])
     assert run.returncode == 0, run.stdout
     assert all(signed(file, signer[0]) for file in files)

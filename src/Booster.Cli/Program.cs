@@ -77,7 +77,7 @@ namespace Pomelo.CodeSign.Requester
                 }
                 else
                 {
-                    log.Error("Invalid argument: " + arg);
+                    log.Error("Invalid argument: {0}", arg);
                     Environment.Exit(1);
                 }
             }
@@ -139,7 +139,7 @@ namespace Pomelo.CodeSign.Requester
 
         private static async Task<bool> SignAsync(string file)
         {
-            log.Info($"Start sign {file}...");
+            log.Info("Start sign {0}...", file);
 
             var res = await client.PostAsync("/api/v1/binary", new StringContent(JsonConvert.SerializeObject(new PostBinaryRequest
             {
@@ -186,23 +186,23 @@ namespace Pomelo.CodeSign.Requester
 
                     if (blob == null)
                     {
-                        log.Error($"{file} has been signed failed. (Download failed)");
+                        log.Error("{0} has been signed failed. (Download failed)", file);
                         return false;
                     }
 
                     File.WriteAllBytes(file, blob);
 
-                    log.Info($"{file} has been signed successfully.");
+                    log.Info("{0} has been signed successfully.", file);
 
                     return true;
                 }
 
-                log.Error($"{file} has been signed failed. (Server returned error result)");
+                log.Error("{0} has been signed failed. (Server returned error result)", file);
 
                 return false;
             }
 
-            log.Error($"{file} has been signed failed. (Time out)");
+            log.Error("{0} has been signed failed. (Time out)", file);
             return false;
         }
 
