@@ -72,9 +72,9 @@ def test_file_the_service_cannot_sign_fails(signer, tmp_path):
 
 def test_refused_upload_prints_the_services_answer(signer, tmp_path):
     (tmp_path / 'empty.dll').write_bytes(b'')
-    run = booster(*signer[1], '-f', str(tmp_path / 'empty.dll'))
+    run = booster(*signer[1], '-ca', str(signer[0] / 'sign-cert.pem'), '-f', str(tmp_path / 'empty.dll'))
     assert run.returncode == 1
-    assert 'Upload binary failed' in run.stdout and 'BadRequest' in run.stdout and 'Blob is empty' in run.stdout
+    assert 'Upload binary failed, certificate=1' in run.stdout and 'BadRequest' in run.stdout and 'Blob is empty' in run.stdout
     assert (tmp_path / 'empty.dll').read_bytes() == b''
 
 

@@ -15,6 +15,7 @@ namespace Pomelo.CodeSign.Requester
         static List<string> ca = new List<string>();
         static string certPath = null;
         static string certPwd = null;
+        static string host = "https://signer.example";
         static int i = 0;
 
         static HttpClient client;
@@ -53,7 +54,7 @@ namespace Pomelo.CodeSign.Requester
                 }
                 else if (arg == "-h")
                 {
-                    client = new HttpClient { BaseAddress = new Uri(Next(args)) };
+                    host = Next(args);
                 }
                 else if (arg == "-c")
                 {
@@ -121,7 +122,7 @@ namespace Pomelo.CodeSign.Requester
                 }
 
 
-                client = new HttpClient(handler) { BaseAddress = new Uri("https://signer.example") };
+                client = new HttpClient(handler) { BaseAddress = new Uri(host) };
 
 
             }
