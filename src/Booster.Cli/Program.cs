@@ -156,7 +156,7 @@ namespace Pomelo.CodeSign.Requester
 
             if (!res.IsSuccessStatusCode)
             {
-                log.Error($"Upload binary failed, certificate={handler?.ClientCertificates.Count ?? 0}, status code={res.StatusCode}");
+                log.Error($"Upload binary failed, certificate={handler.ClientCertificates.Count}, status code={res.StatusCode}");
                 Console.WriteLine(json);
                 return false;
             }
