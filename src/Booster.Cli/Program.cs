@@ -16,7 +16,7 @@ namespace Pomelo.CodeSign.Requester
         static string certPath = null;
         static string certPwd = null;
         static string host = "https://signer.example";
-        static int i = 0;
+        static int argIndex = 0;
 
         static HttpClient client;
         static WebRequestHandler handler;
@@ -26,11 +26,11 @@ namespace Pomelo.CodeSign.Requester
 
         static string Next(string[] args)
         {
-            if (i + 1 > args.Count())
+            if (argIndex + 1 > args.Count())
             {
                 return null;
             }
-            return args[i++];
+            return args[argIndex++];
         }
 
         static void Main(string[] args)
