@@ -4,8 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 
 namespace Pomelo.CodeSign.Requester
@@ -94,7 +93,7 @@ namespace Pomelo.CodeSign.Requester
                 {
                     foreach (var caPath in ca)
                     {
-                        handler.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate(caPath));
+                        handler.ClientCertificates.Add(new X509Certificate(caPath));
                     }
                 }
 
@@ -102,22 +101,22 @@ namespace Pomelo.CodeSign.Requester
                 {
                     if (string.IsNullOrEmpty(certPwd))
                     {
-                        handler.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate(certPath));
+                        handler.ClientCertificates.Add(new X509Certificate(certPath));
                     }
                     else
                     {
-                        handler.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate(certPath, certPwd));
+                        handler.ClientCertificates.Add(new X509Certificate(certPath, certPwd));
                     }
                 }
                 else if (certBytes != null)
                 {
                     if (string.IsNullOrEmpty(certPwd))
                     {
-                        handler.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate(certBytes));
+                        handler.ClientCertificates.Add(new X509Certificate(certBytes));
                     }
                     else
                     {
-                        handler.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate(certBytes, certPwd));
+                        handler.ClientCertificates.Add(new X509Certificate(certBytes, certPwd));
                     }
                 }
 
