@@ -170,7 +170,7 @@ namespace Pomelo.CodeSign.Requester
             var retryLeft = 60;
             while (--retryLeft >= 0)
             {
-                var res2 = client.GetAsync("/api/v1/");
+                _ = client.GetAsync("/api/v1/");
 
                 SignStatus status = await GetSignStatusAsync(id);
 
