@@ -1,5 +1,3 @@
-using System;
-
 namespace Pomelo.CodeSign.Requester
 {
     public enum BinaryType
